@@ -20,7 +20,7 @@ public sealed class Tests : IWebRequestCreate
     private const string Home = "https://www.tunes-portal.example/";
     private const string NoLink = "Windows no pudo abrir el enlace.";
     private static readonly string Data = Path.Combine(Path.GetTempPath(), "pelvafen-tests-" + Guid.NewGuid());
-    private static readonly string Json = Path.Combine(Data, "windows.json");
+    private static string served;
     private static readonly Type Window = Assembly.Load("PelvaFen Musica").GetType("PelvaFenWindow");
     private static readonly Type Installer = Assembly.Load("Instalar").GetType("Instalar");
     private static readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
@@ -31,7 +31,7 @@ public sealed class Tests : IWebRequestCreate
     {
         Directory.CreateDirectory(Data);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
-        // The update check's windows.json is served from the file Json.
+        // The update check's windows.json is served from the file that Serve wrote last.
         WebRequest.RegisterPrefix(Home + "descargas/", new Tests());
         // One thread runs every window, as Application.Run would.
         var thread = new Thread(() =>
@@ -45,12 +45,19 @@ public sealed class Tests : IWebRequestCreate
 
     public Tests()
     {
-        File.WriteAllText(Json, "{\"version\": \"1.21\"}");
+        Serve("{\"version\": \"1.21\"}");
     }
 
     public WebRequest Create(Uri uri)
     {
-        return WebRequest.Create(new Uri(Json));
+        return WebRequest.Create(new Uri(served));
+    }
+
+    // A new file each time, as a check still reading the last one keeps it from being written.
+    private static void Serve(string json)
+    {
+        served = Path.Combine(Data, Guid.NewGuid() + ".json");
+        File.WriteAllText(served, json);
     }
 
     // Runs the test on the windows' thread, answering each message box and keeping its text in shown.
@@ -116,10 +123,12 @@ public sealed class Tests : IWebRequestCreate
     [Fact]
     public void StartOpensTheHomePageWithItsSettings() => Ui(() =>
     {
-        Form form = Show();
+        var form = (Form)Activator.CreateInstance(Window, true);
         var status = Field<Label>(form, "status");
-        Assert.True(status.Visible);
-        Assert.Equal("Cargando PelvaFen Música…", status.Text);
+        string loading = null;
+        form.Shown += delegate { loading = status.Visible ? status.Text : null; };
+        form.Show();
+        Assert.Equal("Cargando PelvaFen Música…", loading);
         CoreWebView2 view = Ready(form);
         Assert.False(status.Visible);
         Assert.True(Directory.Exists(Path.Combine(Data, "PelvaFen Musica", "Perfil")));
@@ -190,7 +199,7 @@ public sealed class Tests : IWebRequestCreate
     [Fact]
     public void UpdateCheckOffersTheNewerDownload() => Ui(() =>
     {
-        File.WriteAllText(Json, "{\"version\": \"1.22.3\"}");
+        Serve("{\"version\": \"1.22.3\"}");
         Show();
         Until(() => shown.Count == 2);
         Assert.Equal(new[] { "Hay una versión nueva. ¿Querés descargarla?", NoLink }, shown);
@@ -200,7 +209,7 @@ public sealed class Tests : IWebRequestCreate
     public void WithoutWebView2TheToolbarOpensTheSiteOutside() => Ui(() =>
     {
         // The profile folder can't be made inside a file.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Json);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", served);
         Form form = Show();
         Until(() => shown.Count == 1);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
@@ -251,13 +260,11 @@ public sealed class Tests : IWebRequestCreate
     [Fact]
     public void UpdateCheckPromptsForNothingUpToTheCurrentVersionOrOnAMalformedFile() => Ui(() =>
     {
-        Form form = Show();
-        Ready(form);
         foreach (string json in new[] { "{\"version\": \"1.21\"}", "{\"version\": \"1.3\"}", "{\"version\": 1.30}" })
         {
-            File.WriteAllText(Json, json);
-            Call(form, "CheckForUpdate");
-            Until(() => shown.Count > 0, 0.5);
+            Serve(json);
+            Show();
+            Until(() => shown.Count > 0, 1);
         }
         Assert.Empty(shown);
     });
