@@ -13,8 +13,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public sealed class Tests : IWebRequestCreate
 {
     private const string Home = "https://www.tunes-portal.example/";
