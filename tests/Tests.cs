@@ -94,9 +94,9 @@ public sealed class Tests : IWebRequestCreate
         return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
     }
 
-    private static object Call(object owner, string name, params object[] args)
+    private static object Call(Type type, string name, params object[] args)
     {
-        return (owner as Type ?? owner.GetType()).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(owner as Form, args);
+        return type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
     }
 
     private static Form Show()
