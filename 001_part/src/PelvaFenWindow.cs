@@ -122,7 +122,7 @@ internal sealed class PelvaFenWindow : Form
         {
             priorBorder = FormBorderStyle;
             priorWindowState = WindowState;
-            priorBounds = Bounds;
+            priorBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
             windowToolbar.Hide();
             // A maximized window does not take new Bounds, so it is set to Normal before being
             // stretched over the whole screen.
