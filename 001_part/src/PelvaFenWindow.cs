@@ -56,7 +56,7 @@ internal sealed class PelvaFenWindow : Form
         Controls.Add(browser);
         Controls.Add(status);
         Controls.Add(windowToolbar);
-        Shown += new EventHandler(InitializeBrowser);
+        Shown += InitializeBrowser;
     }
 
     private static Button Button(string title, Action click)
